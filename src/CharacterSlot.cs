@@ -1,0 +1,22 @@
+public enum CharacterSlot
+{
+    Earrings,
+    Eyes,
+    Brows,
+    HairAcc,
+    RightHand,
+    Mouth,
+    Mask,
+    Bracelet,
+    LeftHand,
+    Hair,
+    Face,
+    Headgear,
+    Top,
+    Bottom,
+    Bag,
+    Shoes,
+    Glove,
+    EyeWear,
+    Body
+}
