@@ -83,6 +83,8 @@ static class Scene
         Type("codeInput", MailCode(name + "@example.com"));
         Type("passwordInput", password);
         Type("confirmPasswordInput", password);
+        // The code is in the mailbox before the send-code reply has re-enabled the buttons.
+        Until(() => Find<Button>("register/registerButton").interactable);
         Click("register/registerButton");
         Until(() => Active("sessionPanel/nameText"));
         return name;
