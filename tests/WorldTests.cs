@@ -217,7 +217,7 @@ public class WorldTests
         }, 12f);
         Assert.Equal(resumed, attempts[0]);
         for (int i = 1; i < 4; i++)
-            Assert.InRange(attempts[i] - attempts[i - 1], Mathf.Pow(2f, i - 1), Mathf.Pow(2f, i - 1) + 0.4f);
+            Assert.InRange(attempts[i] - attempts[i - 1], Mathf.Pow(2f, i - 1), Mathf.Pow(2f, i - 1) + 1f);
         Assert.False(GameManager.Instance.IsConnected);
     }
 

@@ -33,7 +33,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         internal readonly Operation<object> Op;
         internal AsyncOperationHandle(Operation<object> op) { Op = op; }
-        public Task<object> Task => Op.Source.Task;
         public AsyncOperationStatus Status => Op.Status;
         public bool IsDone => Op.Status != AsyncOperationStatus.None;
         public float PercentComplete => IsDone ? 1f : 0f;

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's object model: Object, GameObject, components, Transform and RectTransform.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -20,8 +19,6 @@ namespace UnityEngine
             set { if (this is Component c) c.gameObject.name = value; else m_Name = value; }
         }
 
-        public int GetInstanceID() => m_Id;
-
         // Unity's null: a destroyed object equals null and converts to false.
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -34,7 +31,6 @@ namespace UnityEngine
         public override int GetHashCode() => m_Id;
 
         public static void Destroy(Object obj) { if (obj) EngineLoop.PendingDestroy.Add(obj); }
-        public static void DestroyImmediate(Object obj) => Lifecycle.DestroyNow(obj);
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -48,18 +44,11 @@ namespace UnityEngine
         internal bool assetRoot, dying;
         private bool m_Active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
             components.Add(new RectTransform { go = this });
             EngineLoop.Objects.Add(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components) AddComponent(type);
         }
 
         public Transform transform => components[0] as Transform;
@@ -128,7 +117,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
@@ -160,10 +148,9 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentT;
         internal readonly List<Transform> children = new List<Transform>();
@@ -189,8 +176,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentT is null ? m_LocalScale : Vector3.Scale(parentT.lossyScale, m_LocalScale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         private Vector3 ToWorld(Vector3 point)
         {
@@ -214,23 +199,12 @@ namespace UnityEngine
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => m_LocalRotation *= Quaternion.Euler(xAngle, yAngle, zAngle);
-        public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
 
-        public void Rotate(Vector3 axis, float angle)
-        {
-            double half = angle * Math.PI / 360.0;
-            Vector3 n = axis.normalized * (float)Math.Sin(half);
-            m_LocalRotation *= new Quaternion(n.x, n.y, n.z, (float)Math.Cos(half));
-        }
-
-        public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root => parentT is null ? this : parentT.root;
+        public Transform parent { get => parentT; }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentT is null ? 0 : parentT.children.IndexOf(this);
         public void SetAsFirstSibling() { if (parentT is null) return; parentT.children.Remove(this); parentT.children.Insert(0, this); }
         public void SetAsLastSibling() { if (parentT is null) return; parentT.children.Remove(this); parentT.children.Add(this); }
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public bool IsChildOf(Transform parent)
         {
@@ -246,8 +220,6 @@ namespace UnityEngine
                 if ((t = t.children.FirstOrDefault(c => c.name == part)) is null) return null;
             return t;
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

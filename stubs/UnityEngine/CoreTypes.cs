@@ -8,20 +8,17 @@ namespace UnityEngine
 
     public sealed class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     public sealed class MinAttribute : Attribute
     {
-        public readonly float min;
-        public MinAttribute(float min) { this.min = min; }
+        public MinAttribute(float min) { }
     }
 
     public sealed class RangeAttribute : Attribute
     {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+        public RangeAttribute(float min, float max) { }
     }
 
     public sealed class RequireComponent : Attribute
@@ -43,11 +40,10 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+        F6 = 287
     }
 
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+    public enum TouchPhase { Began, Moved, Ended = 3, Canceled }
 
     public struct Touch
     {
@@ -56,7 +52,7 @@ namespace UnityEngine
         public TouchPhase phase { get; set; }
     }
 
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum ScreenOrientation { LandscapeLeft = 3, AutoRotation = 5 }
 
     public static class SleepTimeout
     {
@@ -64,7 +60,7 @@ namespace UnityEngine
         public const int SystemSetting = -2;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public struct LayerMask
     {
@@ -92,7 +88,6 @@ namespace UnityEngine.Serialization
 {
     public sealed class FormerlySerializedAsAttribute : Attribute
     {
-        public readonly string oldName;
-        public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
+        public FormerlySerializedAsAttribute(string oldName) { }
     }
 }

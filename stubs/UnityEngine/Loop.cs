@@ -263,7 +263,6 @@ namespace UnityEngine
         public static void Log(object message) => Write("[Log] ", message);
         public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Write("[Warning] ", message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write("[Error] ", message);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Write("[Error] ", exception);

@@ -4,14 +4,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Skybox = 0, Flat = 3 }
 }
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightShadows { None, Hard, Soft }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightShadows { None }
+    public enum FogMode { ExponentialSquared = 3 }
 
     public sealed class Camera : Behaviour
     {
@@ -30,9 +30,9 @@ namespace UnityEngine
             }
         }
 
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
+        public float fieldOfView { get; } = 60f;
+        public float nearClipPlane { get; } = 0.3f;
+        public float farClipPlane { get; } = 1000f;
         public float aspect => Screen.height > 0 ? Screen.width / (float)Screen.height : 1f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0.019607844f);
@@ -170,9 +170,6 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => _properties[Shader.NameOf(nameID)] = value;
         public void SetFloat(int nameID, float value) => _properties[Shader.NameOf(nameID)] = value;
         public void SetVector(int nameID, Vector4 value) => _properties[Shader.NameOf(nameID)] = value;
-        public float GetFloat(int nameID) => _properties.TryGetValue(Shader.NameOf(nameID), out object v) && v is float f ? f : 0f;
-        public Color GetColor(int nameID) => _properties.TryGetValue(Shader.NameOf(nameID), out object v) ? v is Color c ? c : v is Vector4 x ? (Color)x : default : default;
-        public Vector4 GetVector(int nameID) => _properties.TryGetValue(Shader.NameOf(nameID), out object v) ? v is Vector4 x ? x : v is Color c ? (Vector4)c : default : default;
     }
 
     public sealed class Mesh : Object
@@ -267,7 +264,7 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        public Avatar avatar { get; set; } = new Avatar();
+        public Avatar avatar { get; } = new Avatar();
 
         // Stand-in only: the state last started with Play, and the pose last set through a HumanPoseHandler.
         public string playingState { get; private set; }

@@ -20,7 +20,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var call in calls.ToArray()) call(arg0); }
     }
 }
@@ -62,8 +61,8 @@ namespace UnityEngine.UI
             }
         }
 
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
+        public OnChangeEvent onValueChanged { get => m_OnValueChanged; }
+        public SubmitEvent onEndEdit { get => m_OnEndEdit; }
     }
 
     public class Graphic : MonoBehaviour
@@ -109,7 +108,7 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public int pointerId { get; set; }
-        public Camera pressEventCamera { get; set; }
+        public Camera pressEventCamera { get; }
     }
 
     public interface IEventSystemHandler { }
@@ -125,8 +124,6 @@ namespace TMPro
         [UnityEngine.SerializeField] protected string m_text = string.Empty;
         public string text { get => m_text; set => m_text = value; }
     }
-
-    public class TextMeshProUGUI : TMP_Text { }
 }
 
 namespace UnityEngine
