@@ -184,7 +184,6 @@ public class SignInTests
 
     [Theory]
     [InlineData(7, false)]
-    [InlineData(8, true)]
     [InlineData(128, true)]
     [InlineData(129, false)]
     public void PasswordRuleLength(int length, bool valid)

@@ -18,7 +18,7 @@ using Microsoft.Extensions.Logging;
 
 #pragma warning disable CS0649 // request fields are filled by the JSON reader
 
-string dataDir = Path.GetFullPath(args.SkipWhile(a => a != "--data").Skip(1).FirstOrDefault() ?? Path.Combine("stubs", "Server", "data"));
+string dataDir = Path.GetFullPath(args.SkipWhile(a => a != "--data").Skip(1).FirstOrDefault() ?? "data");
 Directory.CreateDirectory(dataDir);
 var certificate = LoadOrCreateCertificate(dataDir);
 var store = new Store(Path.Combine(dataDir, "server.json"));
