@@ -213,13 +213,7 @@ namespace UnityEngine
             return false;
         }
 
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-                if ((t = t.children.FirstOrDefault(c => c.name == part)) is null) return null;
-            return t;
-        }
+        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

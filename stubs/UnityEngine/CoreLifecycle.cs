@@ -176,13 +176,11 @@ namespace UnityEngine
         private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
             if (from is Behaviour behaviour) ((Behaviour)to).enabledSelf = behaviour.enabledSelf;
+            IEnumerable<FieldInfo> fields = Content.SerializedFields(from.GetType());
             for (Type t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
-            {
-                bool engine = t.Assembly == typeof(Object).Assembly;
-                foreach (FieldInfo field in t.GetFields(Declared))
-                    if (engine || !field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute)) && (field.IsPublic || field.IsDefined(typeof(SerializeField))))
-                        field.SetValue(to, CopyValue(field.GetValue(from), map));
-            }
+                if (t.Assembly == typeof(Object).Assembly) fields = fields.Concat(t.GetFields(Declared));
+            foreach (FieldInfo field in fields)
+                field.SetValue(to, CopyValue(field.GetValue(from), map));
         }
 
         private static object CopyValue(object value, Dictionary<Object, Object> map)

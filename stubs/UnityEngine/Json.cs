@@ -18,10 +18,7 @@ namespace UnityEngine
             DateParseHandling = DateParseHandling.None,
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint) =>
-            obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, Settings);
+        public static string ToJson(object obj) => obj == null ? "" : JsonConvert.SerializeObject(obj, Settings);
 
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, Settings);
 
@@ -36,10 +33,6 @@ namespace UnityEngine
             {
                 JsonProperty property = base.CreateProperty(member, memberSerialization);
                 property.Readable = property.Writable = true;
-                Type type = property.PropertyType;
-                // Unity writes a null string or array as empty.
-                if (type == typeof(string) || type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)))
-                    property.ValueProvider = new EmptyForNull(property.ValueProvider, type);
                 return property;
             }
 
@@ -53,19 +46,6 @@ namespace UnityEngine
                 contract.DefaultCreator = hasDefault ? () => Activator.CreateInstance(objectType, true) : () => RuntimeHelpers.GetUninitializedObject(objectType);
                 return contract;
             }
-        }
-
-        private sealed class EmptyForNull : IValueProvider
-        {
-            private readonly IValueProvider inner;
-            private readonly Type type;
-
-            public EmptyForNull(IValueProvider inner, Type type) { this.inner = inner; this.type = type; }
-
-            public object GetValue(object target) => inner.GetValue(target)
-                ?? (type == typeof(string) ? "" : type.IsArray ? Array.CreateInstance(type.GetElementType(), 0) : Activator.CreateInstance(type));
-
-            public void SetValue(object target, object value) => inner.SetValue(target, value);
         }
     }
 }

@@ -90,10 +90,8 @@ namespace UnityEngine.EventSystems
 {
     public class EventSystem : MonoBehaviour
     {
-        public static EventSystem current { get; set; }
-        private void OnEnable() { if (current == null) current = this; }
-        private void OnDisable() { if (current == this) current = null; }
-        // No raycasters in the stand-in: no pointer is ever over a UI object.
+        // No event system in the scene and no raycasters in the stand-in: no pointer is ever over a UI object.
+        public static EventSystem current => null;
         public bool IsPointerOverGameObject(int pointerId) => false;
     }
 
