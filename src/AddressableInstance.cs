@@ -21,7 +21,11 @@ public abstract class AddressableInstance<T> : MonoBehaviour where T : Addressab
         // Calls that arrive while a load is still in flight share the same task, so only one
         // instance is created.
         if (Instance) return Task.FromResult(Instance);
-        return loadTask ??= LoadInternalAsync();
+        if (loadTask != null) return loadTask;
+        Task<T> task = LoadInternalAsync();
+        // A load that finished without yielding has already run its finally, so it is not kept.
+        if (!task.IsCompleted) loadTask = task;
+        return task;
     }
 
     private static async Task<T> LoadInternalAsync()

@@ -197,7 +197,8 @@ public sealed class CameraController : MonoBehaviour
     }
     public void SetTarget(Transform newTarget)
     {
-        if (_target == newTarget)
+        // Compared by reference: a destroyed target equals null, and must still be cleared.
+        if (ReferenceEquals(_target, newTarget))
         {
             return;
         }

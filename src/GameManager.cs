@@ -363,6 +363,9 @@ public class GameManager : AddressableInstance<GameManager>
     {
         var buffer = new byte[8 * 1024];
         var builder = new StringBuilder();
+        // The decoder keeps a character that a read cuts in two until its last bytes arrive.
+        Decoder decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         try
         {
             while (activeSocket.State == WebSocketState.Open && !cancellationToken.IsCancellationRequested)
@@ -373,7 +376,7 @@ public class GameManager : AddressableInstance<GameManager>
 
                 // A message can arrive in several frames, so text is accumulated until
                 // EndOfMessage and then queued as one JSON string.
-                builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                builder.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                 if (result.EndOfMessage)
                 {
                     incomingMessages.Enqueue(new IncomingServerMessage(activeConnectionGeneration, builder.ToString()));

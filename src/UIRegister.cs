@@ -217,6 +217,7 @@ public sealed class UIRegister : MonoBehaviour
         if (string.IsNullOrEmpty(passwordInput.text))
         {
             passwordValidity.Hide();
+            RefreshConfirmPasswordValidity();
             return;
         }
 

@@ -152,6 +152,7 @@ public sealed class UIResetPassword : MonoBehaviour
         if (string.IsNullOrEmpty(passwordInput.text))
         {
             passwordValidity.Hide();
+            RefreshConfirmPasswordValidity();
             return;
         }
 

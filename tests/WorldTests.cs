@@ -65,7 +65,8 @@ public class WorldTests
     {
         string token = OtherAccountToken();
         Scene.EnterWorld();
-        var peer = new Peer(token);
+        // A name that makes each snapshot span several 8 KB reads, some of which cut a character in two.
+        var peer = new Peer(token, new string('岛', 9000));
         Scene.Until(() => View(peer.Name));
         PlayerController other = View(peer.Name);
         peer.Send(new { type = "move", moveSequence = 1, x = 3f, y = 1f, z = 4f, grounded = false, jump = 1 });
@@ -290,8 +291,9 @@ public class WorldTests
 
         public string Name { get; } = "Peer" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public Peer(string token)
+        public Peer(string token, string name = null)
         {
+            Name = name ?? Name;
             socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
             Task.Run(() => socket.ConnectAsync(new Uri("wss://api.game-server.example/game"), CancellationToken.None)).Wait();
             Send(new { type = "join", name = Name });
