@@ -210,14 +210,14 @@ public class GameManager : AddressableInstance<GameManager>
         Vector2 keyboard = appearanceSelectionActive
             ? Vector2.zero
             : new Vector2(Input.GetAxisRaw("Horizontal"), Input.GetAxisRaw("Vertical"));
-        Vector2 joystick = !appearanceSelectionActive && AddressableInstance<UIGame>.Instance
-            ? AddressableInstance<UIGame>.Instance.MoveInput
+        Vector2 joystick = !appearanceSelectionActive && UIGame.Instance
+            ? UIGame.Instance.MoveInput
             : Vector2.zero;
         // Clamped so keyboard and joystick together never exceed unit length.
         Vector2 input = Vector2.ClampMagnitude(keyboard + joystick, 1f);
         Vector3 moveInput = gameCamera ? gameCamera.GetCameraRelativeMoveInput(input) : new Vector3(input.x, 0f, input.y);
         bool jumpRequested = !appearanceSelectionActive && (Input.GetButtonDown("Jump") ||
-            AddressableInstance<UIGame>.Instance && AddressableInstance<UIGame>.Instance.ConsumeJumpPressed());
+            UIGame.Instance && UIGame.Instance.ConsumeJumpPressed());
 
         localPlayer.SetMoveInput(moveInput);
         if (jumpRequested)

@@ -22,7 +22,7 @@ public sealed class UILoading : AddressableInstance<UILoading>
     /// </summary>
     public float MinimumDisplayDuration => minimumDisplayDuration;
     
-    protected override Transform Parent => AddressableInstance<UIManager>.Instance.mainContainer;
+    protected override Transform Parent => UIManager.Instance.mainContainer;
 
     protected override void OnLoaded()
     {
