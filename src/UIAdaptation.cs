@@ -11,8 +11,7 @@ public class UIAdaptation : MonoBehaviour
 
     void Awake()
     {
-        RectTransform rT = (RectTransform)transform;
-        rT.localScale = Application.isMobilePlatform
+        transform.localScale = Application.isMobilePlatform
             ? Vector3.one * androidRatio
             : Vector3.one;
     }
