@@ -266,8 +266,7 @@ public sealed class IslandEnvironment : MonoBehaviour
         // Frame-rate independent exponential approach: about 99% of the way (e^-4.6 ≈ 0.01) to the
         // target after cloudFormationTransitionDuration seconds. The Max keeps the duration at 5 s
         // or more even if the serialized value is lowered below its Min attribute.
-        float cloudExponent = 1f - Mathf.Exp(-4.6f * Time.deltaTime / Mathf.Max(cloudFormationTransitionDuration, 5f));
-        float cloudBlend = cloudExponent;
+        float cloudBlend = 1f - Mathf.Exp(-4.6f * Time.deltaTime / Mathf.Max(cloudFormationTransitionDuration, 5f));
         _cloudCoverage = Mathf.Lerp(_cloudCoverage, targetCoverage, cloudBlend);
         _cloudStorminess = Mathf.Lerp(_cloudStorminess, targetStorminess, cloudBlend);
         _cloudSpeed = Mathf.Lerp(_cloudSpeed, targetCloudSpeed, cloudBlend);
@@ -441,11 +440,11 @@ public sealed class IslandEnvironment : MonoBehaviour
             SkyStarIntensityId,
             Mathf.Pow(1f - daylight, 2f) * Mathf.Pow(1f - _weatherBlend, 3f) * 1.35f);
 
-        Color dayLight = Color.Lerp(new Color(0.34f, 0.39f, 0.48f), new Color(0.94f, 0.97f, 1f), daylight);
-        dayLight = Color.Lerp(dayLight, new Color(1f, 0.57f, 0.32f), horizonWarmth * 0.58f);
-        Color dayDark = Color.Lerp(new Color(0.055f, 0.07f, 0.12f), new Color(0.46f, 0.53f, 0.6f), daylight);
-        Color stormyLight = Color.Lerp(dayLight, new Color(0.22f, 0.24f, 0.27f), _cloudStorminess * 0.78f);
-        Color stormyDark = Color.Lerp(dayDark, new Color(0.075f, 0.085f, 0.1f), _cloudStorminess * 0.82f);
+        Color cloudLight = Color.Lerp(new Color(0.34f, 0.39f, 0.48f), new Color(0.94f, 0.97f, 1f), daylight);
+        cloudLight = Color.Lerp(cloudLight, new Color(1f, 0.57f, 0.32f), horizonWarmth * 0.58f);
+        Color cloudDark = Color.Lerp(new Color(0.055f, 0.07f, 0.12f), new Color(0.46f, 0.53f, 0.6f), daylight);
+        Color stormyLight = Color.Lerp(cloudLight, new Color(0.22f, 0.24f, 0.27f), _cloudStorminess * 0.78f);
+        Color stormyDark = Color.Lerp(cloudDark, new Color(0.075f, 0.085f, 0.1f), _cloudStorminess * 0.82f);
         _runtimeSkyboxMaterial.SetFloat(SkyCloudCoverageId, _cloudCoverage);
         _runtimeSkyboxMaterial.SetFloat(
             SkyCloudOpacityId,
@@ -523,9 +522,9 @@ public sealed class IslandEnvironment : MonoBehaviour
 
     private static Mesh CreateWaterMesh(Transform waterTransform)
     {
-        int vertexVertices = WaterMeshSegments + 1;
+        int verticesPerSide = WaterMeshSegments + 1;
         // 16,641 vertices stays below the 65,535 limit of the default 16-bit index format.
-        Vector3[] vertices = new Vector3[vertexVertices * vertexVertices];
+        Vector3[] vertices = new Vector3[verticesPerSide * verticesPerSide];
         Vector3[] normals = new Vector3[vertices.Length];
         Vector4[] tangents = new Vector4[vertices.Length];
         Vector2[] uv = new Vector2[vertices.Length];
@@ -537,20 +536,20 @@ public sealed class IslandEnvironment : MonoBehaviour
         // Dividing by the absolute lossy scale cancels the transform's scale, so each water mesh
         // covers 512×512 world units. The 0.0001 floor avoids dividing by zero on a flattened
         // axis.
-        float uvDivisor = WaterMeshWorldSize / Mathf.Max(Mathf.Abs(scale.x), 0.0001f);
-        float vDivisor = WaterMeshWorldSize / Mathf.Max(Mathf.Abs(scale.z), 0.0001f);
+        float sizeX = WaterMeshWorldSize / Mathf.Max(Mathf.Abs(scale.x), 0.0001f);
+        float sizeZ = WaterMeshWorldSize / Mathf.Max(Mathf.Abs(scale.z), 0.0001f);
 
-        for (int z = 0; z < vertexVertices; z++)
+        for (int z = 0; z < verticesPerSide; z++)
         {
             float normalizedZ = z / (float)WaterMeshSegments;
-            for (int x = 0; x < vertexVertices; x++)
+            for (int x = 0; x < verticesPerSide; x++)
             {
                 float normalizedX = x / (float)WaterMeshSegments;
-                int index = z * vertexVertices + x;
+                int index = z * verticesPerSide + x;
                 vertices[index] = new Vector3(
-                    (normalizedX - 0.5f) * uvDivisor,
+                    (normalizedX - 0.5f) * sizeX,
                     0f,
-                    (normalizedZ - 0.5f) * vDivisor);
+                    (normalizedZ - 0.5f) * sizeZ);
                 normals[index] = Vector3.up;
                 tangents[index] = new Vector4(1f, 0f, 0f, -1f);
                 uv[index] = new Vector2(normalizedX, normalizedZ);
@@ -562,8 +561,8 @@ public sealed class IslandEnvironment : MonoBehaviour
         {
             for (int x = 0; x < WaterMeshSegments; x++)
             {
-                int a = z * vertexVertices + x;
-                int b = a + vertexVertices;
+                int a = z * verticesPerSide + x;
+                int b = a + verticesPerSide;
                 // The winding a→b→a+1 (b is one row further along +Z) faces upward in Unity's
                 // clockwise front-face convention.
                 triangles[tri++] = a;
