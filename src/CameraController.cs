@@ -115,8 +115,8 @@ public sealed class CameraController : MonoBehaviour
             {
                 // This squares the value but keeps its sign: 0.5 gives 0.25, -1 gives -1, so light
                 // sideways input turns slowly.
-                float inputMagnitude = _moveInput.x * Mathf.Abs(_moveInput.x);
-                _yaw += inputMagnitude * lateralTurnSpeed * Time.deltaTime;
+                float turnInput = _moveInput.x * Mathf.Abs(_moveInput.x);
+                _yaw += turnInput * lateralTurnSpeed * Time.deltaTime;
             }
         }
 
@@ -241,8 +241,7 @@ public sealed class CameraController : MonoBehaviour
     {
         // A forward vector shorter than 0.5 is ignored and leaves the camera unchanged.
         if (forward.sqrMagnitude < 0.25f) return;
-        Quaternion raw = Quaternion.LookRotation(forward.normalized, Vector3.up);
-        Vector3 euler = raw.eulerAngles;
+        Vector3 euler = Quaternion.LookRotation(forward.normalized, Vector3.up).eulerAngles;
         _yaw = Mathf.Repeat(euler.y, 360f);
         // eulerAngles.x lies in [0, 360), so 350 becomes -10 before clamping.
         _pitch = ClampPitch(euler.x > 180f ? euler.x - 360f : euler.x);
@@ -262,12 +261,11 @@ public sealed class CameraController : MonoBehaviour
         Vector3 forward = yawRotation * Vector3.forward;
 
         // Only yaw is used, so camera pitch never tilts the movement direction.
-        Vector3 vector = yawRotation * Vector3.right * input.x
-                       + forward * input.y;
+        Vector3 direction = yawRotation * Vector3.right * input.x
+                          + forward * input.y;
 
-        // Keep the controller's existing speed model: diagonals stay <= 1,
-        // while cardinal inputs retain authored speed.
-        return Vector3.ClampMagnitude(vector, 1f);
+        // Diagonals stay <= 1, while cardinal inputs retain authored speed.
+        return Vector3.ClampMagnitude(direction, 1f);
     }
 
     public void SetRenderingActive(bool active)
