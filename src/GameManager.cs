@@ -34,7 +34,7 @@ public class GameManager : AddressableInstance<GameManager>
     private CancellationTokenSource lifetime;
     private int localPlayerId;
     private float nextMoveSend;
-    private float nextPingSend;
+    private float nextPoseSend;
     private Vector3 lastSentCameraPosition;
     private Vector3 lastSentCameraForward;
     private bool hasSentCameraPose;
@@ -258,11 +258,11 @@ public class GameManager : AddressableInstance<GameManager>
             AddCameraPose(message, cameraPosition, cameraForward);
             SendAsync(message);
         }
-        if (Time.time >= nextPingSend)
+        if (Time.time >= nextPoseSend)
         {
             // A pose is sent every 5 seconds even when idle, which keeps the server's camera pose
             // current without motion.
-            nextPingSend = Time.time + 5f;
+            nextPoseSend = Time.time + 5f;
             var pose = new ClientMessage { type = "pose" };
             AddCameraPose(pose, cameraPosition, cameraForward);
             SendAsync(pose);
