@@ -38,7 +38,7 @@ public class UISelectAppearance : AddressableInstance<UISelectAppearance>, IDrag
         BuildPartControls();
 
         btnRandom.onClick.AddListener(Randomize);
-        btnConfirm.onClick.AddListener(ConfirmCreateCharacter);
+        btnConfirm.onClick.AddListener(ConfirmAppearance);
         btnRandomPose.onClick.AddListener(RandomPose);
     }
 
@@ -120,7 +120,7 @@ public class UISelectAppearance : AddressableInstance<UISelectAppearance>, IDrag
         }
     }
 
-    private async void ConfirmCreateCharacter()
+    private async void ConfirmAppearance()
     {
         try
         {
